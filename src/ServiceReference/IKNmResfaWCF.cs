@@ -16,6 +16,7 @@ namespace KNmResfaBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmResfaWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmResfaWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmResfaWCF/AS_GetParams", ReplyAction="http://kactus/IKNmResfaWCF/AS_GetParamsResponse")]
