@@ -136,7 +136,7 @@ public class KNmResfaTests : IDisposable
         Assert.Equal(1, count);
 
         Assert.Equal(new object[] { 2L, "dos" }, k.AS_RowRequest("dp1", 2, 0, ref ownerData));
-        Assert.Equal(new object[] { "", }, k.AS_DataRequest("dp1", DBNull.Value));
+        Assert.Equal(new object[] { "" }, k.AS_DataRequest("dp1", DBNull.Value));
         Assert.Equal(new object[] { 4, "x" }, k.AS_DataRequest("dp1", new object[] { 4, "x" }));
     }
 
