@@ -23,6 +23,9 @@ public class KNmResfaTests : IDisposable
 
     private KNmResfaTests(int idleSeconds)
     {
+        // Server, clients and test runner share this process's thread pool, and the stand-in's idle
+        // timers need a free thread on time, or a session outlives its idle limit.
+        ThreadPool.SetMinThreads(100, 100);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
