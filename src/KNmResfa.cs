@@ -62,7 +62,9 @@ namespace KNmResfaBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // The old channel is replaced here without being closed or aborted.
+            // The old channel, often faulted, is aborted before it is replaced.
+            if (com != null)
+                ((System.ServiceModel.IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<IKNmResfaWCF>(valueA, valueB).Channel;
         }
 
@@ -108,12 +110,8 @@ namespace KNmResfaBD
             }
             catch (TimeoutException e)
             {
-                this.InicializaServer();
-                RES = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (RES == null)
-                    return DBNull.Value;
-                else
-                    return RES;
+                // A timeout is not retried: the server may already have applied the updates.
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {

@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using AppServer;
 using KNmResfaBD;
@@ -158,6 +160,16 @@ public class KNmResfaTests : IDisposable
         object param = new object[] { "UNO", 1 };
         k.AS_Execute("dp2", "update dp2 set nombre = @p1 where id = @p2", ref param, ref ownerData);
         Assert.Equal(new object[] { new object[] { 1L, "UNO" }, new object[] { 2L, "dos" } }, Sql(k, "select * from dp2 order by id"));
+
+        // The server applies these updates and then runs a slow trigger, so the client times out.
+        Sql(k, "create table dp3(n)");
+        Sql(k, "create table lento as with recursive c(x) as (select 1 union all select x + 1 from c where x < 300) select x from c");
+        Sql(k, "create trigger dp3_lento after insert on dp3 begin select count(*) from lento a, lento b, lento c; end");
+        var channel = (IContextChannel)typeof(KNmResfa).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(k);
+        channel.OperationTimeout = TimeSpan.FromMilliseconds(100);
+        Assert.Contains("El tiempo de inactividad ha sido superado",
+            Assert.Throws<COMException>(() => k.AS_ApplyUpdates("dp3", new object[] { new object[] { 1 } }, -1, out errors, ref ownerData)).Message);
+        Assert.Equal(new object[] { new object[] { 1L } }, Sql(Cliente(), "select count(*) from dp3"));
     }
 
     [Fact]
