@@ -23,11 +23,15 @@ public class KNmResfaTests : IDisposable
 
     public KNmResfaTests() : this(600) { }
 
+    // Server, clients and test runner share this process's thread pool, and the stand-in's idle
+    // timers need a free thread on time, or a session outlives its idle limit.
+    static KNmResfaTests()
+    {
+        ThreadPool.SetMinThreads(100, 100);
+    }
+
     private KNmResfaTests(int idleSeconds)
     {
-        // Server, clients and test runner share this process's thread pool, and the stand-in's idle
-        // timers need a free thread on time, or a session outlives its idle limit.
-        ThreadPool.SetMinThreads(100, 100);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
