@@ -96,7 +96,7 @@ namespace KNmResfaBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // There is only one retry. If the relogin or the second call throws, the exception
                 // leaves this catch clause as a raw WCF exception, because sibling catch clauses
@@ -155,7 +155,7 @@ namespace KNmResfaBD
                 throw new COMException(e.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 RES = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parameter, ref OwnerData);
@@ -198,7 +198,7 @@ namespace KNmResfaBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // A dropped connection gets a relogin and one retry.
                 this.InicializaServer();
@@ -225,7 +225,7 @@ namespace KNmResfaBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return com.AS_GetProviderNames();
@@ -249,7 +249,7 @@ namespace KNmResfaBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -273,7 +273,7 @@ namespace KNmResfaBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e2)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -561,12 +561,12 @@ namespace KNmResfaBD
                 object[] ParamEntr = (Object[])pDataIN;
                 object[] ParamSalida;
 
-                int RES2 = com.EjecutarSQL(ParamEntr, out ParamSalida, out pStError);
+                int RES = com.EjecutarSQL(ParamEntr, out ParamSalida, out pStError);
 
                 pDataOUT = ParamSalida;
-                return RES2;
+                return RES;
             }
-            catch (TimeoutException e)
+            catch (TimeoutException)
             {
                 this.InicializaServer();
                 object[] ParamEntr = (Object[])pDataIN;
