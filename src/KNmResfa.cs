@@ -29,8 +29,8 @@ namespace KNmResfaBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// This text is appended to the exception type name when a call times out or, in some
         /// methods, when the connection drops. Some methods put two spaces between the two parts
@@ -48,7 +48,7 @@ namespace KNmResfaBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             // Only a result of 1 counts as a failed login here. ProgramLogin returns 0 when the
             // connection drops or times out, so those cases do not throw, and the retry goes ahead
@@ -60,8 +60,8 @@ namespace KNmResfaBD
 
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
             // The old channel, often faulted, is aborted before it is replaced.
             if (com != null)
                 ((System.ServiceModel.IClientChannel)com).Abort();
