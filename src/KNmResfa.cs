@@ -484,9 +484,7 @@ namespace KNmResfaBD
             {
                 object[] ParamEntr = (Object[])pDataIN;
 
-                int RES = com.GenerarRMT(ParamEntr);
-
-                return RES;
+                return com.GenerarRMT(ParamEntr);
             }
             catch (System.ServiceModel.FaultException e)
             {
